@@ -16,7 +16,8 @@ public static class SafePaths
     {
         ValidateRelative(name);if(!nested&&name.Contains('/'))throw new InvalidDataException($"Invalid file name: {name}");
         root=Root(root);string path=Path.GetFullPath(Path.Combine(root,name.Replace('/',Path.DirectorySeparatorChar)));
-        if(!path.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException($"The path leaves its folder: {name}");
+        // A drive root already ends in its separator.
+        if(!path.StartsWith(Path.EndsInDirectorySeparator(root)?root:root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException($"The path leaves its folder: {name}");
         return path;
     }
 

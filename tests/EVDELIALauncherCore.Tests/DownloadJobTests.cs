@@ -27,6 +27,7 @@ public class DownloadJobTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         foreach (var host in hosts) await host.DisposeAsync();
+        foreach (string path in new[] { folder, game, Path.GetDirectoryName(cache)! }) Directory.Delete(path, true);
     }
 
     static byte[] Data(int size, int seed)
