@@ -20,7 +20,8 @@ public sealed class DownloadSource : IDisposable
     public async Task<long> Chunk(Chunk chunk,string cache,IProgress<WorkProgress>? progress,long done,long total,CancellationToken token)
     {
         string ready=SafePaths.Under(cache,chunk.Sha256+".bin",false),partial=SafePaths.Under(cache,chunk.Sha256+".part",false);
-        if(File.Exists(ready)&&new FileInfo(ready).Length==chunk.Size&&await ReleaseFormat.HashFile(ready,token)==chunk.Sha256)return 0;
+        async Task<bool> Intact(string path)=>new FileInfo(path).Length==chunk.Size&&await ReleaseFormat.HashFile(path,token)==chunk.Sha256;
+        if(File.Exists(ready)&&await Intact(ready))return 0;
         long have=File.Exists(partial)?new FileInfo(partial).Length:0,fetched=0;
         // A complete .part left by an interrupted run only needs its check; asking for more would be refused.
         if(have<chunk.Size)
@@ -39,7 +40,7 @@ public sealed class DownloadSource : IDisposable
                 progress?.Report(new WorkProgress("Downloading","Game files downloaded",done+have+fetched,total));
             }
         }
-        if(new FileInfo(partial).Length!=chunk.Size||await ReleaseFormat.HashFile(partial,token)!=chunk.Sha256)
+        if(!await Intact(partial))
         {
             File.Delete(partial);throw new InvalidDataException("A downloaded file failed its integrity check.");
         }

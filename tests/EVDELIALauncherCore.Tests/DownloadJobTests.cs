@@ -1,5 +1,6 @@
 using EVDELIA.Launcher.Stubs;
 using Microsoft.AspNetCore.Builder;
+using Org.BouncyCastle.Crypto.Parameters;
 
 namespace EVDELIA.Launcher.Core.Tests;
 
@@ -10,6 +11,7 @@ namespace EVDELIA.Launcher.Core.Tests;
 public class DownloadJobTests : IAsyncLifetime
 {
     static readonly string PublicKey = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "release-public.pem"));
+    static readonly Ed25519PrivateKeyParameters PrivateKey = ReleaseHost.ReadKey(Path.Combine(AppContext.BaseDirectory, "release-private.pem"));
     static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
     const int MiB = 1024 * 1024;
     readonly string folder = Directory.CreateTempSubdirectory().FullName;
@@ -48,8 +50,7 @@ public class DownloadJobTests : IAsyncLifetime
     /// <summary>Serves the release folder as it is now, joined as MainWindow joins the installer.</summary>
     async Task<(GameInstaller Installer, byte[] Feed)> Serve(string version, int minutesLater = 0)
     {
-        var key = ReleaseHost.ReadKey(Path.Combine(AppContext.BaseDirectory, "release-private.pem"));
-        var (envelope, chunks) = ReleaseHost.Publish(folder, key, version, null, Now.AddMinutes(minutesLater));
+        var (envelope, chunks) = ReleaseHost.Publish(folder, PrivateKey, version, null, Now.AddMinutes(minutesLater));
         var host = ReleaseHost.Serve(envelope, chunks, 0);
         hosts.Add(host);
         await host.StartAsync();
