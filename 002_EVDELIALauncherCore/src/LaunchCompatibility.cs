@@ -87,7 +87,8 @@ public static class LaunchCompatibility
         var buffer=new StringBuilder(32768);
         uint written=GetFinalPathNameByHandleW(handle,buffer,buffer.Capacity,0);
         if(written==0||written>=buffer.Capacity)throw new Win32Exception(Marshal.GetLastWin32Error());
-        // The extended-length prefix is removed so the result can be compared with ordinary paths.
-        string result=buffer.ToString();return result.StartsWith(@"\\?\",StringComparison.Ordinal)?result[4..]:result;
+        // The extended-length prefix is removed so the result can be compared with ordinary paths;
+        // a share's \\?\UNC\ form goes back to \\server\share.
+        string result=buffer.ToString();return result.StartsWith(@"\\?\UNC\",StringComparison.Ordinal)?@"\\"+result[8..]:result.StartsWith(@"\\?\",StringComparison.Ordinal)?result[4..]:result;
     }
 }
