@@ -104,8 +104,8 @@ public sealed class GameInstaller
         string stage=StagingPath(root);ClearOwnedDirectory(stage);Directory.CreateDirectory(stage);long downloaded=0,done=0;
         foreach(var chunk in chunks)
         {
-            token.ThrowIfCancellationRequested();long before=downloaded;
-            long got=await source.Chunk(chunk,cache,progress,done,needBytes,token);downloaded=before+got;done+=chunk.Size;progress?.Report(new WorkProgress("Downloading","Game files downloaded",done,needBytes));
+            token.ThrowIfCancellationRequested();
+            downloaded+=await source.Chunk(chunk,cache,progress,done,needBytes,token);done+=chunk.Size;progress?.Report(new WorkProgress("Downloading","Game files downloaded",done,needBytes));
         }
         long assembled=0;
         foreach(var file in changes)

@@ -61,7 +61,7 @@ public static class LaunchCompatibility
             // Header of 16 bytes, then the substitute name and print name, each followed by a
             // two-byte null terminator.
             byte[] buffer=new byte[16+substituteName.Length+2+printName.Length+2];
-            BitConverter.GetBytes(unchecked((uint)0xA0000003)).CopyTo(buffer,0);
+            BitConverter.GetBytes(0xA0000003u).CopyTo(buffer,0);
             // The stored length excludes the 8-byte header before it.
             BitConverter.GetBytes(checked((ushort)(buffer.Length-8))).CopyTo(buffer,4);
             BitConverter.GetBytes(checked((ushort)substituteName.Length)).CopyTo(buffer,10);
