@@ -58,10 +58,8 @@ namespace EVDELIA.Launcher
                     }
                 }
                 // Startup fails if the embedded key is absent; the window never opens without it.
-                Stream keyStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
-                    "release-public.pem") ?? throw new IOException("The release verification key is missing.");
-                using Stream _ = keyStream;
-                using StreamReader reader = new(keyStream);
+                using StreamReader reader = new(Assembly.GetExecutingAssembly().GetManifestResourceStream(
+                    "release-public.pem") ?? throw new IOException("The release verification key is missing."));
                 MainWindow = new MainWindow(reader.ReadToEnd(), metadataBase, previewPath, dataPath);
                 MainWindow.Show();
             }

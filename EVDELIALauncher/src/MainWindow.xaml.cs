@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     readonly string publicKey;
     readonly DownloadSource source;
     readonly GameInstaller installer;
-    readonly string renderPath;
+    readonly string? renderPath;
     byte[]? feed;
     ReleaseManifest? release;
     CancellationTokenSource? cancellation;
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         data = SafePaths.Root(testData ?? Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "EVDELIA Co-op"));
         publicKey = key;
-        renderPath = preview!;
+        renderPath = preview;
         source = new DownloadSource(origin, origin.IsLoopback);
         installer = new(source, key, "alpha", Path.Combine(data, "Cache"), null);
         var preferences = new Preferences(Path.Combine(data, "Game"), "Player");
@@ -189,12 +189,12 @@ public partial class MainWindow : Window
         release = null;
         var bytes = await source.Feed("alpha", token);
         var verified = ReleaseFormat.Verify(bytes, publicKey, "alpha", false);
-        var state = SafePaths.Root(FolderBox.Text);
+        var root = SafePaths.Root(FolderBox.Text);
         // Interrupted work is recovered only when the game is not running, so files in use are not
         // touched.
-        if (Directory.Exists(state) && !GameInstaller.IsGameRunning(state))
-            await Task.Run(() => installer.Recover(state), token);
-        var installed = installer.Installed(state);
+        if (Directory.Exists(root) && !GameInstaller.IsGameRunning(root))
+            await Task.Run(() => installer.Recover(root), token);
+        var installed = installer.Installed(root);
         // A verified feed whose sequence is lower than the installed one is refused before feed
         // and release are kept. Because of that, Install can never apply an older release over a
         // newer one.
@@ -205,12 +205,12 @@ public partial class MainWindow : Window
         feed = bytes;
         release = verified;
         if (!verified.Available)
-            Status(GameSession.Exists(state) ? "Ready to play" : "Downloads are not available yet",
-                GameSession.Exists(state) ? "" : "Choose your game folder in Settings.");
+            Status(GameSession.Exists(root) ? "Ready to play" : "Downloads are not available yet",
+                GameSession.Exists(root) ? "" : "Choose your game folder in Settings.");
         else if (installed?.Sequence == verified.Sequence)
             Status("Ready to play", "");
         else
-            Status(GameSession.Exists(state) ? "Update available" : "Ready to install",
+            Status(GameSession.Exists(root) ? "Update available" : "Ready to install",
                 "Download size: " + Bytes(verified.Files.Sum(f => f.Size)));
     });
 
@@ -241,11 +241,11 @@ public partial class MainWindow : Window
         {
             phase = "Launching";
             RefreshButtons();
-            var state = SafePaths.Root(FolderBox.Text);
+            var root = SafePaths.Root(FolderBox.Text);
             SavePreferences();
-            await Task.Run(() => installer.Recover(state), token);
-            // GetSystemMetrics index 4096 is passed as a flag to Prepare; nonzero means true.
-            var start = GameSession.Prepare(state, NicknameBox.Text, GetSystemMetrics(4096) != 0);
+            await Task.Run(() => installer.Recover(root), token);
+            // GetSystemMetrics index 4096 (SM_REMOTESESSION) is nonzero in a remote desktop session.
+            var start = GameSession.Prepare(root, NicknameBox.Text, GetSystemMetrics(4096) != 0);
             startupStatus = "Game launch requested; co-op runtime not yet confirmed.";
             using var process = Process.Start(start)
                 ?? throw new IOException("Windows could not start the game.");
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
             {
                 // A failed runtime wait is stored in startupStatus before it is rethrown, so a
                 // later diagnostics archive reports why co-op did not start.
-                await GameSession.WaitForRuntime(process, state, token);
+                await GameSession.WaitForRuntime(process, root, token);
                 startupStatus = "Co-op runtime started successfully.";
             }
             catch (Exception error)
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
     {
         if (feed is null || release?.Available != true)
             throw new IOException("Check for an available release first.");
-        var state = SafePaths.Root(FolderBox.Text);
+        var root = SafePaths.Root(FolderBox.Text);
         SavePreferences();
         var progress = new Progress<WorkProgress>(p =>
         {
@@ -288,13 +288,13 @@ public partial class MainWindow : Window
             lastProgress = now;
             // Unlike RefreshButtons, only "Installing" disables Cancel here, because progress
             // reports come from Install alone.
-            CancelButton.IsEnabled = phase is not ("Installing");
+            CancelButton.IsEnabled = phase != "Installing";
             Progress.Visibility = Visibility.Visible;
             Progress.Value = p.Percent;
             Status(p.Phase, p.Phase == "Downloading" ? $"{Bytes(p.Done)} / {Bytes(p.Total)} ({p.Percent:0}%)"
                 : $"{p.Percent:0}%");
         });
-        var result = await Task.Run(() => installer.Install(state, feed, progress, token), token);
+        var result = await Task.Run(() => installer.Install(root, feed, progress, token), token);
         Status("Ready to play", result.ChangedFiles == 0 ? "Files verified." : "");
     }, true);
 
